@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 
@@ -20,6 +21,7 @@ public class Plugin : BaseUnityPlugin
     const string GameModeSettingName = "gamemode";
 
     internal static ManualLogSource Log;
+    internal static ConfigEntry<bool> TextBoxDiagnostics;
 
     Harmony harmony;
 
@@ -27,6 +29,8 @@ public class Plugin : BaseUnityPlugin
     {
         Log = base.Logger;
         harmony = new Harmony(PluginGUID);
+        TextBoxDiagnostics = Config.Bind("Diagnostics", "TextBoxDiagnostics", false,
+            "Logs each change of a selected text box's state and how many characters reached the game, never the text.");
 
         // Initialize and OnEnable both route here, so the picker is fixed whichever runs last
         // after its choices are set up.

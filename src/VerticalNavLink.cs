@@ -15,8 +15,10 @@ internal class VerticalNavLink : MonoBehaviour
     /// <summary>
     /// Reusing an existing component lets a rebuilt list overwrite old links without adding
     /// duplicates.
+    /// With wrap, the first control's up is the last control and the last's down the first;
+    /// without, the ends are left null.
     /// </summary>
-    public static void Chain(List<Selectable> controls)
+    public static void Chain(List<Selectable> controls, bool wrap)
     {
         for (var i = 0; i < controls.Count; i++)
         {
@@ -27,6 +29,11 @@ internal class VerticalNavLink : MonoBehaviour
             }
             link.up = i > 0 ? controls[i - 1] : null;
             link.down = i < controls.Count - 1 ? controls[i + 1] : null;
+        }
+        if (wrap && controls.Count > 1)
+        {
+            controls[0].GetComponent<VerticalNavLink>().up = controls[controls.Count - 1];
+            controls[controls.Count - 1].GetComponent<VerticalNavLink>().down = controls[0];
         }
     }
 
