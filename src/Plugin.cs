@@ -54,6 +54,18 @@ public class Plugin : BaseUnityPlugin
             typeof(VerticalNavLink), nameof(VerticalNavLink.Selectable_FindSelectableOnUp));
         TryPatch(AccessTools.Method(typeof(Selectable), "FindSelectableOnDown"),
             typeof(VerticalNavLink), nameof(VerticalNavLink.Selectable_FindSelectableOnDown));
+        TryPatch(AccessTools.Method(typeof(LobbyUserList), "RebuildPlayers"),
+            typeof(MultiplayerMenuFixes), nameof(MultiplayerMenuFixes.LobbyUserList_RebuildPlayers));
+        TryPatch(AccessTools.Method(typeof(RoR2.UI.MainMenu.MultiplayerMenuController), "Awake"),
+            typeof(MultiplayerMenuFixes), nameof(MultiplayerMenuFixes.MultiplayerMenu_Awake));
+        TryPatch(AccessTools.Method(typeof(RoR2.UI.MainMenu.LocalMultiplayerMenuController), "Awake"),
+            typeof(MultiplayerMenuFixes), nameof(MultiplayerMenuFixes.LocalMultiplayerMenu_Awake));
+        TryPatch(AccessTools.Method(typeof(MPButton), "OnPointerEnter"),
+            typeof(GamepadTextField), nameof(GamepadTextField.MPButton_OnPointerEnter), prefix: true);
+        TryPatch(AccessTools.Method(typeof(MPControlHelper), "OnPointerEnter"),
+            typeof(GamepadTextField), nameof(GamepadTextField.MPControlHelper_OnPointerEnter), prefix: true);
+        TryPatch(AccessTools.Method(typeof(PickupPickerPanel), "Refresh"),
+            typeof(PickupPickerFixes), nameof(PickupPickerFixes.PickupPickerPanel_Refresh));
     }
 
     void TryPatch(MethodBase original, System.Type patchClass, string patchName, bool prefix = false)
