@@ -35,6 +35,14 @@ public class Game
         EventSystem.currentInputSource = MPEventSystem.InputSource.Gamepad;
     }
 
+    /// <summary>What the plug-in logs while the action runs.</summary>
+    public static string Logged(Action action)
+    {
+        var start = Log.ToString().Length;
+        action();
+        return Log.ToString().Substring(start);
+    }
+
     public static Transform Node(string name, Transform parent = null)
     {
         var node = new GameObject(name).transform;
