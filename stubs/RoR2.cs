@@ -59,13 +59,13 @@ namespace RoR2.UI
     public class MPToggle : Toggle
     {
         public Graphic hoverGraphic;
-        public bool pointerInside;
 
+        /// <summary>The game shows the hover graphic only under the pointer; this host has no pointer over it.</summary>
         void LateUpdate()
         {
             if (hoverGraphic != null)
             {
-                hoverGraphic.enabled = pointerInside;
+                hoverGraphic.enabled = false;
             }
         }
     }
@@ -136,7 +136,7 @@ namespace RoR2.UI
         }
     }
 
-    /// <summary>Keeps as many elements of T as asked for, as children of its container.</summary>
+    /// <summary>Adds elements of T as children of its container until it holds as many as asked for.</summary>
     public class UIElementAllocator<T> where T : Component, new()
     {
         readonly Transform container;
@@ -157,11 +157,6 @@ namespace RoR2.UI
                 var element = new GameObject(typeof(T).Name + allocated.Count).AddComponent<T>();
                 element.transform.parent = container;
                 allocated.Add(element);
-            }
-            while (allocated.Count > count)
-            {
-                allocated[allocated.Count - 1].transform.parent = null;
-                allocated.RemoveAt(allocated.Count - 1);
             }
         }
     }
