@@ -27,14 +27,14 @@ public class Plugin : BaseUnityPlugin
 
     public void Awake()
     {
-        Log = base.Logger;
+        Log = Logger;
         harmony = new Harmony(PluginGUID);
         TextBoxDiagnostics = Config.Bind("Diagnostics", "TextBoxDiagnostics", false,
             "Logs each change of a selected text box's state and how many characters reached the game, never the text.");
 
         // Initialize and OnEnable both route here, so the picker is fixed whichever runs last
         // after its choices are set up.
-        TryPatch(AccessTools.Method(typeof(CarouselController), "Initialize", null, null),
+        TryPatch(AccessTools.Method(typeof(CarouselController), "Initialize"),
             typeof(Plugin), nameof(OnCarouselReady));
         TryPatch(AccessTools.Method(typeof(BaseSettingsControl), "OnEnable"),
             typeof(Plugin), nameof(OnCarouselReady));
