@@ -77,7 +77,7 @@ namespace GamepadFixes
         internal static void TMP_InputField_OnSelect(TMP_InputField __instance)
         {
             var controller = __instance.GetComponent<GamepadTextField>();
-            if (controller == null || !controller.IsGamepad(out var eventSystem))
+            if (controller == null || !controller.IsGamepad(out _))
             {
                 return;
             }
@@ -132,8 +132,7 @@ namespace GamepadFixes
 
         void BeginEdit()
         {
-            MPEventSystem eventSystem;
-            if (!IsGamepad(out eventSystem))
+            if (!IsGamepad(out var eventSystem))
             {
                 return;
             }
