@@ -14,7 +14,7 @@ using static GamepadFixes.Tests.Game;
 
 namespace GamepadFixes.Tests;
 
-/// <summary>One test a job (J1–J12), each from Plugin.Awake through the stand-in game.</summary>
+/// <summary>One test a job, each from Plugin.Awake through the stand-in game.</summary>
 [Collection("Game")]
 public class JobTests
 {
